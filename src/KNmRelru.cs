@@ -134,7 +134,9 @@ namespace KNmRelruBD{
 
             public object AS_DataRequest(string ProviderName, object Data)
             {
-                object [] lArrParams;
+                object [] lArrParams = null;
+                try
+                {
                 // Anything that is not DBNull must be an object[]. Any other type throws
                 // InvalidCastException, and the general catch reports it as a COMException. DBNull
                 // is sent as { "" }.
@@ -145,8 +147,6 @@ namespace KNmRelruBD{
                     lArrParams = new object[1];
                     lArrParams[0] = "";
                 }
-                try
-                {
                     return com.AS_DataRequest(ProviderName, lArrParams);
 
                 }
