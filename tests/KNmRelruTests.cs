@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -47,11 +46,11 @@ public class KNmRelruTests : IDisposable
         Assert.Equal(0, Login("ana", "clave", out data, out error));
     }
 
-    private object[] Sql(string sql, params object[] values)
+    private object[] Sql(string sql)
     {
         object data;
         string error;
-        Assert.Equal(0, server.EjecutarSQL(new object[] { sql }.Concat(values).ToArray(), out data, out error));
+        Assert.Equal(0, server.EjecutarSQL(new object[] { sql }, out data, out error));
         return (object[])data;
     }
 
