@@ -50,26 +50,20 @@ namespace KNmRelruBD{
                 {
                     throw new COMException(eex.Message);
                 }
-                catch (CommunicationException)
+                catch (CommunicationException cex)
                 {
-                    // After a dropped connection the update is sent once more on a fresh channel
-                    // with a fresh login. The same Delta is resent, so a batch the server had
-                    // already applied before the drop may be applied twice. A second failure is
-                    // not caught and reaches the caller as a plain .NET exception.
+                    // After a dropped connection a fresh channel with a fresh login is made ready
+                    // for the next call, but the Delta is not sent again: the server may already
+                    // have applied it before the drop. A failure of the reconnect is not caught
+                    // and reaches the caller as a plain .NET exception.
                     InicializaServer();
-                    object lObjValor2 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                    if (lObjValor2 == null)
-                        return DBNull.Value;
-                    return lObjValor2;
+                    throw new COMException(cex.Message);
 
                 }
-                catch (TimeoutException)
+                catch (TimeoutException exTE)
                 {
                     InicializaServer();
-                    object lObjValor3 = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                    if (lObjValor3 == null)
-                        return DBNull.Value;
-                    return lObjValor3;
+                    throw new COMException(exTE.GetType().FullName + this.Message);
                 }
                 catch (Exception ex)
                 {
@@ -266,7 +260,7 @@ namespace KNmRelruBD{
             }
 
             /// <summary>
-            /// Unlike the provider calls above, an execute is never retried after a dropped
+            /// Unlike the provider reads above, an execute is never retried after a dropped
             /// connection. The failure is reported as a COMException instead.
             /// </summary>
             public void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData)
@@ -551,9 +545,8 @@ namespace KNmRelruBD{
                 }
                
                 /// <summary>
-                /// Same retry pattern as AS_ApplyUpdates. The SQL statement is sent again after a
-                /// reconnect, so a statement the server ran before the connection dropped may run
-                /// twice.
+                /// Same reconnect as AS_ApplyUpdates. The SQL statement is not sent again after a
+                /// reconnect, as the server may have run it before the connection dropped.
                 /// </summary>
                 public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
                 {
@@ -573,34 +566,17 @@ namespace KNmRelruBD{
                         throw new COMException(eex.Message);
                     }
 
-                    catch  (CommunicationException)
+                    catch  (CommunicationException exC)
                     {
 
                         InicializaServer();
-                        object[] lArrDatos2;
-                        object[] lObjParams2;
-                        int lValor2;
-
-                        // The input is cast again here because lArrDatos is not definitely
-                        // assigned inside the catch block. A bad cast at this point is not caught
-                        // and escapes as an InvalidCastException.
-                        lArrDatos2 = (object[])pDataIN;
-                        lValor2 = com.EjecutarSQL(lArrDatos2, out lObjParams2, out pStError);
-                        pDataOUT = lObjParams2;
-                        return lValor2;
+                        throw new COMException(exC.GetType().FullName + "  " + this.Message);
                     }
 
-                    catch (TimeoutException)
+                    catch (TimeoutException exTE)
                     {
                         InicializaServer();
-                        object[] lArrDatos3;
-                        object[] lObjParams3;
-                        int lValor3;
-
-                        lArrDatos3 = (object[])pDataIN;
-                        lValor3 = com.EjecutarSQL(lArrDatos3, out lObjParams3, out pStError);
-                        pDataOUT = lObjParams3;
-                        return lValor3;
+                        throw new COMException(exTE.GetType().FullName + "  " + this.Message);
 
                                       
                     }
@@ -616,30 +592,31 @@ namespace KNmRelruBD{
             /// <summary>
             /// Reconnects by rebuilding the channel from the last Set_Appserver arguments and then
             /// replaying the last ProgramLogin input. If no login has run yet, g_data_in is null
-            /// and the replay cast yields a null array. A login result of 1 is turned into a
-            /// COMException carrying the server's error text.
+            /// and the replay cast yields a null array. A login result of 1, or a login that did
+            /// not reach the server, is turned into a COMException carrying the error text.
             /// </summary>
             private void InicializaServer()
                 {
                     Set_Appserver(g_valueA, g_valueB);
                     
                     // This calls the public ProgramLogin, which stores g_data_in again and
-                    // swallows communication and timeout failures as a 0 result. A login that
-                    // fails here for those reasons is therefore not reported, and the retried call
-                    // runs on the new channel regardless.
-                    if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
+                    // returns communication and timeout failures as 0 with p_data_out = 0 and the
+                    // message in p_txtError. Such a login did not happen, so it fails here too.
+                    if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1 || g_data_out is int)
                         throw new COMException(g_Txterror);
                     
                  }
 
             /// <summary>
             /// Creates a new channel on every call and keeps the arguments for reconnects. The old
-            /// channel in com is replaced without being closed or aborted.
+            /// channel in com is aborted before it is replaced.
             /// </summary>
             public void Set_Appserver(string valueA, string valueB)
                 {
                     g_valueA = valueA;
                     g_valueB = valueB;
+                    if (com != null)
+                        ((IClientChannel)com).Abort();
                     // The two values are passed straight to ServiceWrapper. Their meaning depends
                     // on that class.
                     ServiceWrapper<IKNmRelruWCF> KNmRelruWrapper = new ServiceWrapper<IKNmRelruWCF>(valueA, valueB);

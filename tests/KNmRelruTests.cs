@@ -5,7 +5,9 @@ using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.Text;
+using System.Threading;
 using KNmRelruBD;
+using KNmRelruBD.ServiceReference;
 using Xunit;
 
 /// <summary>
@@ -17,13 +19,11 @@ public class KNmRelruTests : IDisposable
     private readonly int port;
     private ServiceHost host;
     private readonly KNmRelru server = new KNmRelru();
+    private volatile bool dropNextReply;
 
     public KNmRelruTests()
     {
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        port = FreePort();
         host = AppServer.Program.Start(port);
         server.Set_Appserver("localhost", port.ToString());
     }
@@ -33,10 +33,65 @@ public class KNmRelruTests : IDisposable
         host.Abort();
     }
 
+    private static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int free = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return free;
+    }
+
     private void Restart()
     {
         host.Abort();
         host = AppServer.Program.Start(port);
+    }
+
+    /// <summary>
+    /// Moves the service to another port behind a forwarder on this one. While dropNextReply is
+    /// set, the forwarder cuts the connection when the service's reply arrives: the service has
+    /// done the work, and the client hears nothing back.
+    /// </summary>
+    private void ServeBehindAForwarder()
+    {
+        int inner = FreePort();
+        host.Abort();
+        host = new ServiceHost(typeof(AppServer.AppService));
+        host.AddServiceEndpoint(typeof(IKNmRelruWCF), new NetTcpBinding(SecurityMode.None),
+            "net.tcp://localhost:" + port + "/IKNmRelruWCF", new Uri("net.tcp://localhost:" + inner + "/IKNmRelruWCF"));
+        host.Open();
+        TcpListener forwarder = new TcpListener(IPAddress.Loopback, port);
+        forwarder.Start();
+        Run(() =>
+        {
+            while (true)
+            {
+                TcpClient client = forwarder.AcceptTcpClient(), service = new TcpClient("localhost", inner);
+                Run(() => client.GetStream().CopyTo(service.GetStream()));
+                Run(() =>
+                {
+                    byte[] buffer = new byte[65536];
+                    int read;
+                    while ((read = service.GetStream().Read(buffer, 0, buffer.Length)) > 0)
+                    {
+                        if (dropNextReply)
+                        {
+                            dropNextReply = false;
+                            break;
+                        }
+                        client.GetStream().Write(buffer, 0, read);
+                    }
+                    client.Close();
+                    service.Close();
+                });
+            }
+        });
+    }
+
+    private static void Run(Action action)
+    {
+        new Thread(() => { try { action(); } catch (Exception) { } }) { IsBackground = true }.Start();
     }
 
     private void LogIn()
@@ -266,18 +321,32 @@ public class KNmRelruTests : IDisposable
     }
 
     [Fact]
-    public void After_a_restart_the_provider_calls_and_EjecutarSQL_reconnect_replay_the_login_and_succeed()
+    public void After_a_restart_the_provider_reads_reconnect_replay_the_login_and_succeed()
     {
         LogIn();
         Sql("CREATE TABLE reconexion (n)");
+        Sql("INSERT INTO reconexion VALUES (1)");
         int count;
         object owner = null, parameters = DBNull.Value;
         Restart();
-        Assert.Equal(DBNull.Value, server.AS_ApplyUpdates("reconexion", Packet("n\n1"), 0, out count, ref owner));
-        Restart();
         Assert.Equal("n\n1", Text(server.AS_GetRecords("reconexion", -1, out count, 0, "", ref parameters, ref owner)));
-        Restart();
-        Assert.Equal(new object[] { 1L }, Sql("SELECT count(*) FROM reconexion"));
+    }
+
+    [Fact]
+    public void A_connection_dropped_after_the_server_ran_AS_ApplyUpdates_or_EjecutarSQL_is_reported_and_they_are_not_sent_again()
+    {
+        ServeBehindAForwarder();
+        server.Set_Appserver("localhost", port.ToString());
+        LogIn();
+        Sql("CREATE TABLE una_vez (n)");
+        int errors;
+        object owner = null, data;
+        string error;
+        dropNextReply = true;
+        Assert.Throws<COMException>(() => server.AS_ApplyUpdates("una_vez", Packet("n\n1"), 0, out errors, ref owner));
+        dropNextReply = true;
+        Assert.Throws<COMException>(() => server.EjecutarSQL(new object[] { "INSERT INTO una_vez VALUES (2)" }, out data, out error));
+        Assert.Equal(new object[] { 2L }, Sql("SELECT count(*) FROM una_vez"));
     }
 
     [Fact]
