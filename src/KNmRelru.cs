@@ -20,8 +20,8 @@ namespace KNmRelruBD{
             private object g_data_in;
             private object g_data_out;
             private string g_Txterror;
-            private string g_valueA;
-            private string g_valueB;
+            private string g_host;
+            private string g_port;
             /// <summary>
             /// Appended to the exception type name when a call fails because the connection dropped
             /// or timed out.
@@ -597,7 +597,7 @@ namespace KNmRelruBD{
             /// </summary>
             private void InicializaServer()
                 {
-                    Set_Appserver(g_valueA, g_valueB);
+                    Set_Appserver(g_host, g_port);
                     
                     // This calls the public ProgramLogin, which stores g_data_in again and
                     // returns communication and timeout failures as 0 with p_data_out = 0 and the
@@ -611,15 +611,13 @@ namespace KNmRelruBD{
             /// Creates a new channel on every call and keeps the arguments for reconnects. The old
             /// channel in com is aborted before it is replaced.
             /// </summary>
-            public void Set_Appserver(string valueA, string valueB)
+            public void Set_Appserver(string host, string port)
                 {
-                    g_valueA = valueA;
-                    g_valueB = valueB;
+                    g_host = host;
+                    g_port = port;
                     if (com != null)
                         ((IClientChannel)com).Abort();
-                    // The two values are passed straight to ServiceWrapper. Their meaning depends
-                    // on that class.
-                    ServiceWrapper<IKNmRelruWCF> KNmRelruWrapper = new ServiceWrapper<IKNmRelruWCF>(valueA, valueB);
+                    ServiceWrapper<IKNmRelruWCF> KNmRelruWrapper = new ServiceWrapper<IKNmRelruWCF>(host, port);
                     com = KNmRelruWrapper.Channel;
             }
 
@@ -648,7 +646,7 @@ namespace KNmRelruBD{
             [ComVisible(true), Guid("C2EA64C1-7A4A-434D-9780-941F82659D07")]
             public interface IAppServerCom
             {
-                void Set_Appserver(string valueA, string valueB);
+                void Set_Appserver(string host, string port);
                 int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
                 int Generic(object pDataIN, out object pDataOUT);
                 DateTime BuscarFechaServidor();
