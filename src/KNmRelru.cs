@@ -485,9 +485,7 @@ namespace KNmRelruBD{
                     {
                         object[] lArrDatos = (object[])pDataIN;
 
-                        int lValor = com.GenerarRMT(lArrDatos);
-
-                        return lValor;
+                        return com.GenerarRMT(lArrDatos);
                     }
                     catch (FaultException eex)
                     {
